@@ -326,7 +326,7 @@ internal sealed class InstallerForm : Form
             return;
         }
 
-        string currentPath = Path.GetFullPath(Environment.ProcessPath ?? string.Empty);
+        string currentPath = Path.GetFullPath(Application.ExecutablePath);
         string installerCopyPath = Path.GetFullPath(InstallerOperations.GetInstalledInstallerPath(installDirectory));
         SetBusyState(true);
         try

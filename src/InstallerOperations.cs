@@ -175,7 +175,7 @@ internal static class InstallerOperations
     public static string Uninstall(UninstallOptions options)
     {
         string fullInstallDirectory = Path.GetFullPath(options.InstallDirectory);
-        string currentExecutablePath = Path.GetFullPath(Environment.ProcessPath
+        string currentExecutablePath = Path.GetFullPath(Application.ExecutablePath
             ?? throw new InvalidOperationException("Installer yolu alinamadi."));
 
         // With no cleanup path given, the running executable itself becomes the file to remove.
@@ -459,7 +459,7 @@ internal static class InstallerOperations
 
     private static void CopyInstallerExecutable(string installDirectory)
     {
-        string sourceInstaller = Path.GetFullPath(Environment.ProcessPath
+        string sourceInstaller = Path.GetFullPath(Application.ExecutablePath
             ?? throw new InvalidOperationException("Installer yolu alinamadi."));
         string destinationPath = Path.GetFullPath(GetInstalledInstallerPath(installDirectory));
 
@@ -558,11 +558,9 @@ internal static class InstallerOperations
     /// </summary>
     private static void CreateShortcut(string shortcutPath, string targetPath, string workingDirectory, string description)
     {
-        Type shellType = Type.GetTypeFromProgID("WScript.Shell")
-            ?? throw new InvalidOperationException("WScript.Shell COM objesi kullanilamadi.");
-
-        object shell = Activator.CreateInstance(shellType)
+        object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell")
             ?? throw new InvalidOperationException("WScript.Shell baslatilamadi.");
+        Type shellType = shell.GetType();
 
         object? shortcut = null;
         try
