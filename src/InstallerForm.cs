@@ -298,12 +298,13 @@ internal sealed class InstallerForm : Form
         }
         catch (Exception ex)
         {
+            RefreshState();
             MessageBox.Show(ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         finally
         {
             SetBusyState(false);
-            RefreshState();
+            RefreshButtons();
         }
     }
 
@@ -343,12 +344,13 @@ internal sealed class InstallerForm : Form
         }
         catch (Exception ex)
         {
+            RefreshState();
             MessageBox.Show(ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
         finally
         {
             SetBusyState(false);
-            RefreshState();
+            RefreshButtons();
         }
     }
 

@@ -178,9 +178,9 @@ internal static class InstallerOperations
         string currentExecutablePath = Path.GetFullPath(Application.ExecutablePath
             ?? throw new InvalidOperationException("Installer yolu alinamadi."));
 
-        // With no cleanup path given, the running executable itself becomes the file to remove.
+        // With no cleanup path given, the installed copy of the installer becomes the file to remove.
         string cleanupPath = string.IsNullOrEmpty(options.CleanupPath)
-            ? currentExecutablePath
+            ? GetInstalledInstallerPath(fullInstallDirectory)
             : Path.GetFullPath(options.CleanupPath);
 
         DeleteDesktopShortcut();
@@ -604,8 +604,12 @@ internal static class InstallerOperations
         string[] lines =
         [
             "@echo off",
+            // The file stays locked while the installer runs, e.g. showing its final dialog, so
+            // the delete is retried until it succeeds.
+            ":retry",
             "ping 127.0.0.1 -n 3 > nul",
             $"del /f /q \"{escapedCleanupPath}\" > nul 2>&1",
+            $"if exist \"{escapedCleanupPath}\" goto retry",
             $"rmdir \"{escapedInstallDirectory}\" > nul 2>&1",
             "del /f /q \"%~f0\" > nul 2>&1"
         ];

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO.MemoryMappedFiles;
 using Microsoft.Win32;
 using Xunit;
 
@@ -77,6 +79,39 @@ public sealed class InstallationTests : IDisposable
         Assert.Null(OpenUninstallKey());
         Assert.Equal(leaveUserFile, Directory.Exists(installDirectory));
         Assert.Equal(leaveUserFile, File.Exists(userFile));
+    }
+
+    [Fact]
+    public void UninstallFromTheInstalledCopy_RemovesTheCopyOnceItIsNoLongerInUse()
+    {
+        InstallerOperations.Install(new InstallOptions(payloadDirectory, installDirectory, false, false));
+        string setupCopy = InstallerOperations.GetInstalledInstallerPath(installDirectory);
+        File.Copy(typeof(InstallerOperations).Assembly.Location, setupCopy, true);
+
+        ProcessStartInfo start = new("mono", $"\"{setupCopy}\" --uninstall --target \"{installDirectory}\" --cleanup \"{setupCopy}\" --quiet")
+        {
+            UseShellExecute = false
+        };
+        start.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs"))
+            + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+
+        // While mapped, the copy is in use, as it is while the installer still shows its last dialog.
+        using (MemoryMappedFile mapped = MemoryMappedFile.CreateFromFile(setupCopy, FileMode.Open, null, 0, MemoryMappedFileAccess.Read))
+        using (mapped.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read))
+        {
+            using Process uninstall = Process.Start(start)!;
+            uninstall.WaitForExit();
+            Assert.Equal(0, uninstall.ExitCode);
+            Thread.Sleep(3000);
+            Assert.True(File.Exists(setupCopy));
+        }
+
+        for (int attempt = 0; attempt < 40 && Directory.Exists(installDirectory); attempt++)
+        {
+            Thread.Sleep(250);
+        }
+
+        Assert.False(Directory.Exists(installDirectory));
     }
 
     [Fact]
