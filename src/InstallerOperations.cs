@@ -350,8 +350,7 @@ internal static class InstallerOperations
     {
         HashSet<string> visited = new(StringComparer.OrdinalIgnoreCase);
 
-        DirectoryInfo currentInfo = new(AppContext.BaseDirectory);
-        DirectoryInfo? current = currentInfo;
+        DirectoryInfo? current = new(AppContext.BaseDirectory);
         while (current is not null)
         {
             string payloadCandidate = Path.Combine(current.FullName, "payload");
